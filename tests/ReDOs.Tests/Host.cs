@@ -18,7 +18,7 @@ namespace ReDOs.Tests
             var component = new T();
             for (int i = 0; i < inputs.Length; i++)
                 if (inputs[i] != null)
-                    ((GH_Param)component.Params.Input[i]).SetPersistentData(inputs[i] is object[] list ? list : new[] { inputs[i] });
+                    ((GH_Param)component.Params.Input[i]).SetPersistentData(inputs[i] is List<object> list ? list.ToArray() : new[] { inputs[i] });
             Document.AddObject(component, false);
             return component;
         }
@@ -35,6 +35,9 @@ namespace ReDOs.Tests
         /// <summary>A 5 x 5 grid of unit cells on World XY; face index = row * 5 + column.</summary>
         public GridGeneratorByDimensionsComponent Grid(int columns = 5, int rows = 5, double size = 1.0) =>
             Place<GridGeneratorByDimensionsComponent>(null, columns, rows, size);
+
+        /// <summary>Several values for one list input.</summary>
+        public static List<object> List(params object[] items) => items.ToList();
 
         public static List<object> Out(GH_Component component, int output) => component.Params.Output[output].VolatileData;
 
