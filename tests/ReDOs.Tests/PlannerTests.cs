@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using OllamaStandIn;
@@ -125,13 +126,13 @@ namespace ReDOs.Tests
         [InlineData("is an intersect without inputs", "{\"id\": \"a\", \"operation\": \"intersect\"}")]
         [InlineData("uses source 'z', which names no workflow step.", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"floor\": 1, \"source\": \"z\"}")]
         [InlineData("has a negative repeat (-1).", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"floor\": 1, \"source\": \"a\", \"repeat\": -1}")]
-        public void PlansTheExecutorCannotRunAreRejected(string error, params string[] descriptions)
+        public async Task PlansTheExecutorCannotRunAreRejected(string error, params string[] descriptions)
         {
             var lines = descriptions.ToList();
             if (!lines.Any(line => line.Contains("source")) && !error.Contains("no floors")) lines.Add("{\"floor\": 1, \"source\": \"a\"}");
             Assert.True(OllamaWorkflowClient.TryComposeOperationPrompt(lines, out string prompt, out _));
             var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { ["all"] = 25, ["center"] = 9 };
-            var result = OllamaWorkflowClient.GeneratePlanAsync(prompt, "qwen3:8b", server, "", counts, CancellationToken.None).Result;
+            var result = await OllamaWorkflowClient.GeneratePlanAsync(prompt, "qwen3:8b", server, "", counts, CancellationToken.None);
 
             Assert.Contains(error, result.Error);
             Assert.Null(result.Plan);
