@@ -3,6 +3,7 @@
 // a person would, solves once and prints every output and runtime message.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -13,7 +14,7 @@ using Rhino.Geometry;
 static class Program
 {
     static readonly GH_Document Document = new GH_Document();
-    static Type[] componentTypes;
+    static readonly Dictionary<string, Type> ComponentTypes = new Dictionary<string, Type>();
 
     static void Main()
     {
@@ -21,9 +22,12 @@ static class Program
         var plugin = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ReDOs.dll"));
         var info = (GH_AssemblyInfo)Activator.CreateInstance(plugin.GetExportedTypes().Single(type => typeof(GH_AssemblyInfo).IsAssignableFrom(type)));
         Console.WriteLine($"{info.Name} {info.AssemblyVersion} by {info.AuthorName}: {info.Description}");
-        componentTypes = plugin.GetExportedTypes().Where(type => typeof(GH_Component).IsAssignableFrom(type) && !type.IsAbstract).ToArray();
-        foreach (var component in componentTypes.Select(type => (GH_Component)Activator.CreateInstance(type)))
+        foreach (var type in plugin.GetExportedTypes().Where(type => typeof(GH_Component).IsAssignableFrom(type) && !type.IsAbstract))
+        {
+            var component = (GH_Component)Activator.CreateInstance(type);
+            ComponentTypes.Add(component.Name, type);
             Console.WriteLine($"  {component.Name} ({component.Category} / {component.SubCategory}), icon {component.Icon_24x24.Width}x{component.Icon_24x24.Height}");
+        }
 
         var grid = Place("Grid Generator by Columns & Rows", 3, 2, 2.0);
 
@@ -65,7 +69,7 @@ static class Program
     /// <summary>Places a component; the values go to its first inputs, after its plane input when it has one.</summary>
     static GH_Component Place(string name, params object[] values)
     {
-        var component = (GH_Component)Activator.CreateInstance(componentTypes.Single(type => ((GH_Component)Activator.CreateInstance(type)).Name == name));
+        var component = (GH_Component)Activator.CreateInstance(ComponentTypes[name]);
         int first = component.Params.Input[0].Name == "Plane" ? 1 : 0;
         for (int i = 0; i < values.Length; i++)
             if (values[i] != null)

@@ -116,21 +116,19 @@ namespace ReDOs.Tests
         [Theory]
         [InlineData("The workflow plan has no steps.", "{\"floor\": 1, \"source\": \"a\"}")]
         [InlineData("The workflow plan has no floors.", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}")]
-        [InlineData("('A') repeats the id of an earlier step.", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"id\": \"A\", \"operation\": \"select\", \"selector\": \"all\"}")]
-        [InlineData("uses the unsupported operation 'grow'", "{\"id\": \"a\", \"operation\": \"grow\", \"selector\": \"all\"}")]
-        [InlineData("has the input 'z', which names no earlier step.", "{\"id\": \"a\", \"operation\": \"expand\", \"inputs\": [\"z\"]}")]
-        [InlineData("is a select with 2 inputs", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"id\": \"b\", \"operation\": \"select\", \"selector\": \"center\", \"inputs\": [\"a\", \"a\"]}")]
-        [InlineData("is a subtract with 1 input(s)", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"id\": \"b\", \"operation\": \"subtract\", \"inputs\": [\"a\"]}")]
-        [InlineData("is an expand with 3 input(s)", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"id\": \"b\", \"operation\": \"expand\", \"inputs\": [\"a\", \"a\", \"a\"]}")]
-        [InlineData("is a contract with 0 input(s)", "{\"id\": \"a\", \"operation\": \"contract\", \"amount\": 2}")]
-        [InlineData("is an intersect without inputs", "{\"id\": \"a\", \"operation\": \"intersect\"}")]
+        [InlineData("('A') repeats the id of an earlier step.", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"id\": \"A\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"floor\": 1, \"source\": \"a\"}")]
+        [InlineData("uses the unsupported operation 'grow'", "{\"id\": \"a\", \"operation\": \"grow\", \"selector\": \"all\"}", "{\"floor\": 1, \"source\": \"a\"}")]
+        [InlineData("has the input 'z', which names no earlier step.", "{\"id\": \"a\", \"operation\": \"expand\", \"inputs\": [\"z\"]}", "{\"floor\": 1, \"source\": \"a\"}")]
+        [InlineData("is a select with 2 inputs", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"id\": \"b\", \"operation\": \"select\", \"selector\": \"center\", \"inputs\": [\"a\", \"a\"]}", "{\"floor\": 1, \"source\": \"a\"}")]
+        [InlineData("is a subtract with 1 input(s)", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"id\": \"b\", \"operation\": \"subtract\", \"inputs\": [\"a\"]}", "{\"floor\": 1, \"source\": \"a\"}")]
+        [InlineData("is an expand with 3 input(s)", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"id\": \"b\", \"operation\": \"expand\", \"inputs\": [\"a\", \"a\", \"a\"]}", "{\"floor\": 1, \"source\": \"a\"}")]
+        [InlineData("is a contract with 0 input(s)", "{\"id\": \"a\", \"operation\": \"contract\", \"amount\": 2}", "{\"floor\": 1, \"source\": \"a\"}")]
+        [InlineData("is an intersect without inputs", "{\"id\": \"a\", \"operation\": \"intersect\"}", "{\"floor\": 1, \"source\": \"a\"}")]
         [InlineData("uses source 'z', which names no workflow step.", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"floor\": 1, \"source\": \"z\"}")]
         [InlineData("has a negative repeat (-1).", "{\"id\": \"a\", \"operation\": \"select\", \"selector\": \"all\"}", "{\"floor\": 1, \"source\": \"a\", \"repeat\": -1}")]
         public async Task PlansTheExecutorCannotRunAreRejected(string error, params string[] descriptions)
         {
-            var lines = descriptions.ToList();
-            if (!lines.Any(line => line.Contains("source")) && !error.Contains("no floors")) lines.Add("{\"floor\": 1, \"source\": \"a\"}");
-            Assert.True(OllamaWorkflowClient.TryComposeOperationPrompt(lines, out string prompt, out _));
+            Assert.True(OllamaWorkflowClient.TryComposeOperationPrompt(descriptions.ToList(), out string prompt, out _));
             var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { ["all"] = 25, ["center"] = 9 };
             var result = await OllamaWorkflowClient.GeneratePlanAsync(prompt, "qwen3:8b", server, "", counts, CancellationToken.None);
 
