@@ -62,10 +62,12 @@ namespace ReDOs
                 return;
             }
 
-            // Empty edge groups are dropped from the edge outputs, but the unfiltered groups go to
-            // corner building below, so edge and corner positions are not tied by index.
-            var edgeCells = edgeGroups
+            // Empty edge groups are dropped before edges and corners are built, as in the planner's
+            // context, so the outputs follow its edge_N and corner_N numbering.
+            edgeGroups = edgeGroups
                 .Where(group => group.Count > 0)
+                .ToList();
+            var edgeCells = edgeGroups
                 .Select(group => ReDOsUtilities.CreateCellSet(initialBrep, boundaryBrep, group))
                 .ToList();
             var edgeBreps = edgeCells.Select(cell => cell.FullJoinedBrep).ToList();
