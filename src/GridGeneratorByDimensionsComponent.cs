@@ -91,7 +91,7 @@ namespace ReDOs
                 rows,
                 cellSize,
                 out Brep grid,
-                out Brep outputGrid,
+                out Brep boundaryBrep,
                 out string error))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, error);
@@ -102,7 +102,7 @@ namespace ReDOs
             // by 5 grid gives indices 0 to 24.
             List<int> faceIndices = Enumerable.Range(0, grid.Faces.Count).ToList();
             // The same grid Brep is passed both as the first and as the last argument.
-            algebraCells cells = new algebraCells(grid, faceIndices, outputGrid, grid);
+            algebraCells cells = new algebraCells(grid, faceIndices, boundaryBrep, grid);
 
             // The output is registered with list access, so the single cells object is wrapped in
             // a one-element array.

@@ -64,7 +64,7 @@ namespace ReDOs
             // Empty edge groups are dropped before corners are built, so edge_N numbering counts
             // only non-empty groups.
             if (ReDOsUtilities.TryBuildBoundaryEdgeGroups(
-                    initialBrep, inputFaces, out List<List<int>> allEdgeGroups, out string slotWarning))
+                    initialBrep, inputFaces, out List<List<int>> allEdgeGroups, out string edgeGroupError))
             {
                 edgeGroups = allEdgeGroups
                     .Where(group => group.Count > 0)
@@ -75,7 +75,7 @@ namespace ReDOs
             {
                 // Without edge groups the edges, corners and mid_edges selectors still exist but
                 // are empty, and no edge_N or corner_N keys are added.
-                warnings.Add($"Edge, corner, and mid-edge selectors are unavailable: {slotWarning}");
+                warnings.Add($"Edge, corner, and mid-edge selectors are unavailable: {edgeGroupError}");
             }
 
             List<int> edgeFaces = edgeGroups

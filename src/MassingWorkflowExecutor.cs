@@ -29,14 +29,14 @@ namespace ReDOs
             // Floors are checked before any step runs, so a bad height never reaches volumization.
             // The reported number is 1-based, so the third floor in the list is reported as "Floor
             // definition 3".
-            int localInvalidFloor = plan.Floors.FindIndex(floor =>
+            int invalidFloor = plan.Floors.FindIndex(floor =>
                 floor == null || double.IsNaN(floor.Height) || double.IsInfinity(floor.Height)
                 || floor.Height <= ReDOsUtilities.ModelTolerance);
-            if (localInvalidFloor >= 0)
+            if (invalidFloor >= 0)
             {
                 error = string.Format(
                     "Floor definition {0} must have a finite height larger than the model tolerance.",
-                    localInvalidFloor + 1);
+                    invalidFloor + 1);
                 execution = CreateDiagnosticExecution(
                     new[] { "Floor validation failed before workflow-step execution." },
                     0, 0, 0);
