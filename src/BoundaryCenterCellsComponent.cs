@@ -68,17 +68,14 @@ namespace ReDOs
             var bCells = ReDOsUtilities.CreateCellSet(initialBrep, boundaryBrep, boundaryGroup);
             var cCells = ReDOsUtilities.CreateCellSet(initialBrep, boundaryBrep, centerGroup);
 
-            Brep outBrepB = bCells.FullJoinedBrep;
-            Brep outBrepC = cCells.FullJoinedBrep;
-
             // A set with no interior cells is valid, not an error; only a remark is raised and the
             // empty center set is still output.
             if (centerGroup.Count == 0)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "No center cells were found in the active group.");
 
-            DA.SetData(0, outBrepB);
+            DA.SetData(0, bCells.FullJoinedBrep);
             DA.SetData(1, bCells);
-            DA.SetData(2, outBrepC);
+            DA.SetData(2, cCells.FullJoinedBrep);
             DA.SetData(3, cCells);
         }
         protected override System.Drawing.Bitmap Icon => Properties.Resources.boundary_center;

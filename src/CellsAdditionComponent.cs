@@ -54,14 +54,13 @@ namespace ReDOs
             // All inputs share the InitialBrep and BoundaryBrep returned by validation, so the
             // result indexes the same grid as its inputs.
             var outCell = ReDOsUtilities.CreateCellSet(initialBrep, boundaryBrep, unionIndices);
-            Brep outBrep = outCell.FullJoinedBrep;
 
             // An empty union still yields an output cell set, so downstream components receive a
             // value rather than nothing.
             if (unionIndices.Count == 0)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "The union is an empty cell set.");
 
-            DA.SetData(0, outBrep);
+            DA.SetData(0, outCell.FullJoinedBrep);
             DA.SetData(1, outCell);
         }
         protected override System.Drawing.Bitmap Icon => Properties.Resources.addition;

@@ -116,9 +116,8 @@ namespace ReDOs
             // HashSet order is not defined; sorting makes the output index order repeatable.
             survivingIndices.Sort();
             var outCell = ReDOsUtilities.CreateCellSet(initialBrep, boundaryBrep, survivingIndices);
-            var outBrep = outCell.FullJoinedBrep;
 
-            DA.SetData(0, outBrep);
+            DA.SetData(0, outCell.FullJoinedBrep);
             DA.SetData(1, outCell);
         }
         protected override System.Drawing.Bitmap Icon => Properties.Resources.contraction;

@@ -101,12 +101,11 @@ namespace ReDOs
                 .ToList();
 
             var outCell = ReDOsUtilities.CreateCellSet(initialBrep, boundaryBrep, sortedIndices);
-            var outBrep = outCell.FullJoinedBrep;
 
             if (sortedIndices.Count == 0)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "The expanded cell set is empty.");
 
-            DA.SetData(0, outBrep);
+            DA.SetData(0, outCell.FullJoinedBrep);
             DA.SetData(1, outCell);
         }
         protected override System.Drawing.Bitmap Icon => Properties.Resources.expansion;

@@ -64,9 +64,8 @@ namespace ReDOs
             }
 
             algebraCells outCells = ReDOsUtilities.CreateCellSet(initialBrep, boundaryBrep, commonIndices);
-            Brep joined = outCells.FullJoinedBrep;
 
-            DA.SetData(0, joined);
+            DA.SetData(0, outCells.FullJoinedBrep);
             DA.SetData(1, outCells);
         }
 

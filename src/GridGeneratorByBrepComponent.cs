@@ -100,9 +100,8 @@ namespace ReDOs
             // The same Brep is passed as both the full set and the initial grid, since the
             // starting set is every face.
             var algebraCell = new algebraCells(initialBrep, initialIndices, boundaryBrep, initialBrep);
-            var algebraCellList = new List<algebraCells> { algebraCell };
 
-            DA.SetDataList(0, algebraCellList);
+            DA.SetDataList(0, new List<algebraCells> { algebraCell });
             DA.SetData(1, initialBrep);
         }
         protected override System.Drawing.Bitmap Icon => Properties.Resources.grid_brep;

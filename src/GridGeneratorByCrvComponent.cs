@@ -115,9 +115,8 @@ namespace ReDOs
                 initialIndices,
                 planarBrep.DuplicateBrep(),
                 outBrep);
-            var algebraCellList = new List<algebraCells>() { algebraCell };
 
-            DA.SetDataList(0, algebraCellList);
+            DA.SetDataList(0, new List<algebraCells> { algebraCell });
             DA.SetData(1, outBrep);
         }
         protected override System.Drawing.Bitmap Icon => Properties.Resources.grid_curve;

@@ -64,14 +64,13 @@ namespace ReDOs
                         if (face == null) continue;
 
                         // The lift is only along world Z, whatever plane the grid was built on.
-                        Transform lift = Transform.Translation(0, 0, elevation3D);
-                        face.Transform(lift);
+                        face.Transform(Transform.Translation(0, 0, elevation3D));
 
                         Curve outline = face.Faces[0].OuterLoop?.To3dCurve();
                         if (outline != null) floorOutlines.Add(outline);
 
                         BrepFace liftedFace = face.Faces[0];
-                        Rhino.Geometry.Point3d samplePoint = liftedFace.PointAt(
+                        Point3d samplePoint = liftedFace.PointAt(
                             liftedFace.Domain(0).Mid,
                             liftedFace.Domain(1).Mid);
                         // The path runs straight up from the face's parameter midpoint and is as

@@ -103,8 +103,7 @@ namespace ReDOs
             }
             // Prompt composition, input validation and grid context creation run in both passes,
             // so a failure stops the solve before any request is queued.
-            string prompt;
-            if (!OllamaWorkflowClient.TryComposeOperationPrompt(operationDescriptions, out prompt, out string promptMessage))
+            if (!OllamaWorkflowClient.TryComposeOperationPrompt(operationDescriptions, out string prompt, out string promptMessage))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, promptMessage); return;
             }

@@ -162,7 +162,7 @@ namespace ReDOs
                 return null;
             }
 
-            var distinctFaces = (faceIndices ?? Enumerable.Empty<int>())
+            var distinctFaces = faceIndices
                 .Distinct()
                 .OrderBy(index => index)
                 .ToList();
@@ -668,9 +668,7 @@ namespace ReDOs
                 boundaryBrep,
                 resultFaceIndices);
 
-            Brep resultBrep = outputCellGroup.FullJoinedBrep;
-
-            DA.SetData(0, resultBrep);
+            DA.SetData(0, outputCellGroup.FullJoinedBrep);
             DA.SetData(1, outputCellGroup);
         }
 
@@ -678,7 +676,7 @@ namespace ReDOs
         {
             get
             {
-                return global::ReDOs.Properties.Resources.subtraction;
+                return Properties.Resources.subtraction;
             }
         }
 
@@ -788,7 +786,7 @@ namespace ReDOs
         {
             get
             {
-                return global::ReDOs.Properties.Resources.volumization;
+                return Properties.Resources.volumization;
             }
         }
 
