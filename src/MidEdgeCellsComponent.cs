@@ -31,11 +31,11 @@ namespace ReDOs
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            var algebraCells = new List<algebraCells>();
-            if (!DA.GetDataList(0, algebraCells)) return;
+            var inCells = new List<algebraCells>();
+            if (!DA.GetDataList(0, inCells)) return;
 
             if (!ReDOsUtilities.TryValidateCells(
-                    algebraCells, out var cells, out var initialBrep, out var boundaryBrep, out var error))
+                    inCells, out var cells, out var initialBrep, out var boundaryBrep, out var error))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, error);
                 return;

@@ -290,27 +290,27 @@ namespace ReDOs
                         new Interval(minU, maxU),
                         new Interval(minV, maxV));
 
-                    Brep[] cellBrep = Brep.CreatePlanarBreps(cellRectangle.ToNurbsCurve(), ModelTolerance);
-                    if (cellBrep == null || cellBrep.Length != 1)
+                    Brep[] cellBreps = Brep.CreatePlanarBreps(cellRectangle.ToNurbsCurve(), ModelTolerance);
+                    if (cellBreps == null || cellBreps.Length != 1)
                     {
                         error = $"Cell at column {column + 1}, row {row + 1} could not be created.";
                         return false;
                     }
 
-                    cells.Add(cellBrep[0]);
+                    cells.Add(cellBreps[0]);
                 }
             }
 
             // All cells must join into exactly one Brep. A result split into pieces is treated as
             // failure.
-            Brep[] joinedBrep = Brep.JoinBreps(cells, ModelTolerance);
-            if (joinedBrep == null || joinedBrep.Length != 1)
+            Brep[] joinedBreps = Brep.JoinBreps(cells, ModelTolerance);
+            if (joinedBreps == null || joinedBreps.Length != 1)
             {
                 error = "The rectangular cells could not be joined into one connected Brep grid.";
                 return false;
             }
 
-            joinedCells = joinedBrep[0];
+            joinedCells = joinedBreps[0];
 
             // One face per requested cell is required, so a join that merged or dropped faces is
             // rejected. For 3 x 4 that means exactly 12 faces.
